@@ -9,7 +9,7 @@ namespace Evtanix
     /// <summary>
     /// 二维圆弧接收端
     /// </summary>
-    public class EvtanixArcSlotComponent : ZallaLinComponent<Arc>
+    public class EvtanixArcSlotComponent : ZallaLin.Grasshopper.Components.ZallaLinComponent<Arc>
     {
         public EvtanixArcSlotComponent()
           : base("接收圆弧", "接收圆弧", "接收Gama发送的圆弧",

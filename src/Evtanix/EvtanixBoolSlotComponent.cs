@@ -8,7 +8,7 @@ namespace Evtanix
     /// <summary>
     /// 布尔类型的数据接收端
     /// </summary>
-    public class EvtanixBoolSlotComponent : ZallaLinComponent<bool>
+    public class EvtanixBoolSlotComponent : ZallaLin.Grasshopper.Components.ZallaLinComponent<bool>
     {
         /// <summary>
         /// 初始化组件

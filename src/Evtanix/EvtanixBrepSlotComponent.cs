@@ -9,7 +9,7 @@ namespace Evtanix
     /// <summary>
     /// Evtanix BrepSlotComponent
     /// </summary>
-    public class EvtanixBrepSlotComponent : ZallaLinComponent<Brep>
+    public class EvtanixBrepSlotComponent : ZallaLin.Grasshopper.Components.ZallaLinComponent<Brep>
     {
         /// <summary>
         /// Initializes a new instance of the EvtanixBrepSlotComponent.cs class.

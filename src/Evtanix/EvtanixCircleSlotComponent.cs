@@ -4,7 +4,7 @@ using System;
 
 namespace Evtanix
 {
-    public class EvtanixCircleSlotComponent : ZallaLinComponent<Rhino.Geometry.Circle>
+    public class EvtanixCircleSlotComponent : ZallaLin.Grasshopper.Components.ZallaLinComponent<Rhino.Geometry.Circle>
     {
         public EvtanixCircleSlotComponent()
           : base("接收圆", "接收圆",

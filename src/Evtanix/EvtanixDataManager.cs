@@ -538,9 +538,7 @@ namespace Evtanix
             using (stream)
             {
                 formatter.Serialize(stream, source);
-                stream.Position = 0;
-                StreamReader sr = new StreamReader(stream);
-                string str = sr.ReadToEnd();
+                string str = Convert.ToBase64String(((MemoryStream)stream).ToArray());
                 return str;
 
             }
@@ -555,11 +553,7 @@ namespace Evtanix
         public static T DeSerializeObjects<T>(string value)
         {
             IFormatter formatter = new BinaryFormatter();
-            Stream stream = new MemoryStream();
-            StreamWriter wr = new StreamWriter(stream);
-            wr.Write(value);
-            wr.Flush();
-            stream.Seek(0, System.IO.SeekOrigin.Begin);
+            Stream stream = new MemoryStream(Convert.FromBase64String(value));
             return (T)formatter.Deserialize(stream);
         }
     }

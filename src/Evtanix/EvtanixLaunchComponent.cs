@@ -134,7 +134,7 @@ namespace Evtanix
         {
             string messageContentJson = JsonConvert.SerializeObject(message);
 
-            GrasshopperConnectionManager.SendData(null, 0, 0, messageContentJson, ComponentGuid, instanceGuid, false);
+            GrasshopperConnectionManager.SendData(null, 0, 0, messageContentJson, ComponentGuid, instanceGuid, 52231, false);
         }
 
         private static IntPtr[] SendObjectPtrs<T>(IList<T> geoObjList, Func<T, IntPtr> convertFun, IPgwRemoteMessageProtocol.CableMessage message, Guid ComponentGuid, Guid instanceGuid)
@@ -148,7 +148,7 @@ namespace Evtanix
             }
             string messageContentJson = JsonConvert.SerializeObject(message);
 
-            GrasshopperConnectionManager.SendData(ptrs, geoObjList.Count, 0, messageContentJson, ComponentGuid, instanceGuid, true);
+            GrasshopperConnectionManager.SendData(ptrs, geoObjList.Count, 0, messageContentJson, ComponentGuid, instanceGuid, 52231, true);
 
             return ptrs;
         }

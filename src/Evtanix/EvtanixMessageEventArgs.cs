@@ -6,12 +6,13 @@ namespace Evtanix
     {
         public EvtanixMessageEventArgs(ulong messageType,
             string messageContent,
-            Guid compomentGuid, Guid instanceGuid)
+            Guid compomentGuid, Guid instanceGuid, ushort messageFromPort)
         {
             this.messageType = messageType;
             this.messageContent = messageContent;
             this.compomentGuid = compomentGuid;
             this.instanceGuid = instanceGuid;
+            this.messageFromPort = messageFromPort;
         }
 
         public ulong messageType { get; }
@@ -19,5 +20,6 @@ namespace Evtanix
         public string messageContent { get; }
         public Guid compomentGuid { get; }
         public Guid instanceGuid { get; }
+        public ushort messageFromPort { get; }
     }
 }

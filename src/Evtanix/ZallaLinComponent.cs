@@ -4,6 +4,7 @@ using System.Linq;
 
 using Grasshopper.Kernel;
 using Rhino.Geometry;
+using Grasshopper;
 
 using Grasshopper.Kernel.Parameters;
 using Grasshopper.Kernel.Data;

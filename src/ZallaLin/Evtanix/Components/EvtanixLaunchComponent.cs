@@ -104,8 +104,9 @@ namespace ZallaLin.Evtanix.Components
             UnsafeEvtanixDiapatcherMethods.FreeRhinoDispatcherObject();
 
             // Pointers are freed only after the wait, because the canvas may read that memory
-            // until it signals completion.
-            if (allocateUnmanagedRegion)
+            // until it signals completion. Only copies marshalled by the converter are freed; the
+            // curve, mesh and brep converters hand out the geometry's own pointer.
+            if (marshalUnmanagedRegion)
             {
                 for (int i = 0; i < ptrs.Length; i++)
                 {

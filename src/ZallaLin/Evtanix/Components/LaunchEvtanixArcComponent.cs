@@ -21,6 +21,7 @@ namespace ZallaLin.Evtanix.Components
         {
             this.allocateUnmanagedRegion = true;
             m_DeleveryFun =  EvtanixDataManager.ConvertGhArcToIntPtr;
+            this.marshalUnmanagedRegion = true;
         }
 
         protected override void RegisterInputParams(GH_Component.GH_InputParamManager pManager)
@@ -302,7 +303,7 @@ namespace ZallaLin.Evtanix.Components
         {
             this.allocateUnmanagedRegion = true;
             m_DeleveryFun = EvtanixDataManager.ConvertGhCircleToPtr;
-            // Of the components shown, only the circle sender also sets marshalUnmanagedRegion.
+            // Like the arc sender, the circle sender also sets marshalUnmanagedRegion.
             this.marshalUnmanagedRegion = true;
         }
 

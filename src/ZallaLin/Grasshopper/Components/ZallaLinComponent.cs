@@ -4,8 +4,6 @@ using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
 using GH_IO.Serialization;
 using GH_IO.Types;
-using ZallaLin.Grasshopper.GUI.Canvas;
-using ZallaLin.Grasshopper.Kernel.Attributes;
 using IPgwRemoteMessageProtocol;
 using Newtonsoft.Json;
 using Rhino.Geometry;
