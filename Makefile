@@ -8,7 +8,7 @@ $(SO): stubs/EvtanixDispatcher/EvtanixDispatcher.c
 	gcc -shared -fPIC -O2 -o $@ $< -lpthread -lrt
 
 build: $(SO)
-	dotnet build EvtanixConnection.sln
+	dotnet build EvtanixConnection.slnx
 
 test: build
 	xvfb-run -a dotnet test tests/EvtanixConnection.Tests.csproj --no-build

@@ -183,9 +183,9 @@ namespace ZallaLin.Evtanix.Components
 
         protected override void SolveInstance(IGH_DataAccess DA)
         {
-            // Sending starts only when some recipient of the pulse output belongs to another
-            // ILaunchCard component. The pulse itself is always set.
-            if (Params.Output[0].Recipients.Where((q) => ((q.Attributes.Parent?.DocObject as ILaunchCard) != null)).Where(q => q != null).Any())
+            // Sending starts only when no recipient of the pulse output belongs to another
+            // ILaunchCard component, which launches this card itself. The pulse itself is always set.
+            if (!Params.Output[0].Recipients.Where((q) => ((q.Attributes.Parent?.DocObject as ILaunchCard) != null)).Where(q => q != null).Any())
             {
                 var task = new Task(() =>
                 {
