@@ -170,12 +170,10 @@ static size_t struct_size(const char *componentGuid)
     return 0;
 }
 
-/* Regions this process dispatched (with the dispatching thread), and the last one received. */
+/* Regions this process dispatched (with the dispatching thread). */
 #define MAX_DISPATCHED 256
 static struct { char name[MAX_NAME + 1]; pthread_t thread; int used; } dispatched[MAX_DISPATCHED];
 static pthread_mutex_t regionLock = PTHREAD_MUTEX_INITIALIZER;
-static char lastReceived[MAX_NAME + 1];
-static __thread char lastReceivedByThread[MAX_NAME + 1];
 
 static void remember_dispatched(const char *name)
 {
@@ -280,11 +278,6 @@ EXPORT void *ReceiveRhinoObject(const char *componentGuid, const char *instanceG
     if (buffer)
         memcpy(buffer, map + sizeof header, (want < stored ? want : stored) * elementSize);
     munmap(map, mapped);
-
-    pthread_mutex_lock(&regionLock);
-    strcpy(lastReceived, name);
-    pthread_mutex_unlock(&regionLock);
-    strcpy(lastReceivedByThread, name);
     return buffer;
 }
 
@@ -293,21 +286,13 @@ EXPORT void FreeRhinoObjectHandler(void *buffer)
     free(buffer);
 }
 
-/* Unlinks the region last received by the calling thread (else by this process). */
+/*
+ * Drops the receiver's hold on the region last received: Receive copied it and unmapped it at once,
+ * so nothing is left. The region itself stays the dispatcher's to drop (FreeRhinoDispatcherObject),
+ * so that a card solved twice for one message reads it twice.
+ */
 EXPORT void FreeRhinoReceiverObject(void)
 {
-    char name[MAX_NAME + 1] = "";
-    pthread_mutex_lock(&regionLock);
-    if (lastReceivedByThread[0])
-        strcpy(name, lastReceivedByThread);
-    else
-        strcpy(name, lastReceived);
-    if (strcmp(lastReceived, name) == 0)
-        lastReceived[0] = '\0';
-    pthread_mutex_unlock(&regionLock);
-    lastReceivedByThread[0] = '\0';
-    if (name[0])
-        shm_unlink(name);
 }
 
 /*

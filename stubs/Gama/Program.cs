@@ -152,7 +152,8 @@ namespace Gama
                     answer.GeoType == GeoMessageType.HealthCheck ? "answered" : "no answer");
             }
 
-            // 4. back into a slot card of the same kind
+            // 4. back into a slot card of the same kind; the slot's region is kept (the card may read it again)
+            // until the next send to that slot writes it anew
             if (!Slots.TryGetValue(kind, out Guid slotComponent))
             {
                 FreeRegion(region);
@@ -175,7 +176,6 @@ namespace Gama
             rhino.GetCadObject(new NSGeoRequest() { RequestValue = JsonConvert.SerializeObject(back) }, new NSGeoMessage());
             bool signalled = UnsafeEvtanixDiapatcherMethods.WaitEVTANIXEvent(done, 10000);
             UnsafeEvtanixDiapatcherMethods.CloseEVTANIXEvent(done);
-            UnsafeEvtanixDiapatcherMethods.FreeRhinoDispatcherObject();
             FreeRegion(region);
             Console.WriteLine("Gama: {0} slot {1}: {2}", kind, slotInstance, signalled ? "signalled" : "no signal");
         }
