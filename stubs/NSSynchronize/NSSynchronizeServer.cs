@@ -74,6 +74,12 @@ namespace NSSynchronize
                 TcpClient connection;
                 try
                 {
+                    // Polled, so that no thread sits in accept() when the process exits (Mono's shutdown can hang there).
+                    if (!listener.Pending())
+                    {
+                        Thread.Sleep(20);
+                        continue;
+                    }
                     connection = listener.AcceptTcpClient();
                 }
                 catch (Exception)
