@@ -59,14 +59,6 @@ namespace Grasshopper.GUI.Canvas
 
     public class GH_CanvasDocumentChangedEventArgs : EventArgs
     {
-        public GH_CanvasDocumentChangedEventArgs(GH_Document oldDocument, GH_Document newDocument)
-        {
-            OldDocument = oldDocument;
-            NewDocument = newDocument;
-        }
-
-        public GH_Document OldDocument { get; }
-        public GH_Document NewDocument { get; }
     }
 
     /// <summary>What part of the canvas is shown (no pan or zoom here: the control's client area).</summary>
@@ -149,7 +141,7 @@ namespace Grasshopper.GUI.Canvas
                     value.ObjectsDeleted += OnDocumentObjectsDeleted;
                     value.SolutionEnd += OnDocumentSolutionEnd;
                 }
-                DocumentChanged?.Invoke(this, new GH_CanvasDocumentChangedEventArgs(old, value));
+                DocumentChanged?.Invoke(this, new GH_CanvasDocumentChangedEventArgs());
                 SafeInvalidate();
             }
         }

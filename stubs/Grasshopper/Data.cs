@@ -21,10 +21,6 @@ namespace Grasshopper.Kernel.Data
 
         public int[] Indices => (int[])m_indices.Clone();
 
-        public int Length => m_indices.Length;
-
-        public int this[int index] => m_indices[index];
-
         /// <summary>Reads "{0;1}" (braces and spaces optional) into this path; false (unchanged) when it is not a path.</summary>
         public bool FromString(string path)
         {
@@ -59,12 +55,9 @@ namespace Grasshopper.Kernel.Data
     public interface IGH_Structure
     {
         int PathCount { get; }
-        int DataCount { get; }
-        bool IsEmpty { get; }
         IList<GH_Path> Paths { get; }
         /// <summary>The branch at that index; for a GH_Structure&lt;T&gt; it is a List&lt;T&gt;.</summary>
         IList get_Branch(int index);
-        IList get_Branch(GH_Path path);
         IEnumerable<IGH_Goo> AllData(bool skipNulls);
     }
 
@@ -83,8 +76,6 @@ namespace Grasshopper.Kernel.Data
 
         public int DataCount => m_branches.Sum(b => b.Count);
 
-        public bool IsEmpty => DataCount == 0;
-
         /// <summary>The branch at the path, made (empty) when there is none.</summary>
         public List<T> EnsurePath(GH_Path path)
         {
@@ -96,8 +87,6 @@ namespace Grasshopper.Kernel.Data
             return branch;
         }
 
-        public void Append(T data, GH_Path path) => EnsurePath(path).Add(data);
-
         /// <summary>Appends to the last branch ({0} when there is none).</summary>
         public void AppendRange(IEnumerable<T> data) =>
             AppendRange(data, m_paths.Count > 0 ? m_paths[m_paths.Count - 1] : new GH_Path(0));
@@ -105,12 +94,6 @@ namespace Grasshopper.Kernel.Data
         public void AppendRange(IEnumerable<T> data, GH_Path path) => EnsurePath(path).AddRange(data);
 
         public IList get_Branch(int index) => m_branches[index];
-
-        public IList get_Branch(GH_Path path)
-        {
-            int i = m_paths.IndexOf(path);
-            return i >= 0 ? m_branches[i] : null;
-        }
 
         public IEnumerable<IGH_Goo> AllData(bool skipNulls) =>
             m_branches.SelectMany(b => b).Where(x => !skipNulls || x != null).Select(x => (IGH_Goo)x);
@@ -162,8 +145,6 @@ namespace Grasshopper
 
         public int BranchCount => m_paths.Count;
 
-        public int DataCount => m_branches.Sum(b => b.Count);
-
         public IList<GH_Path> Paths => m_paths.AsReadOnly();
 
         public List<T> Branch(int index) => m_branches[index];
@@ -183,12 +164,6 @@ namespace Grasshopper
                 m_paths.Add(new GH_Path(path.Indices));
                 m_branches.Add(new List<T>());
             }
-        }
-
-        public void Add(T data, GH_Path path)
-        {
-            EnsurePath(path);
-            Branch(path).Add(data);
         }
 
         public void AddRange(IEnumerable<T> data, GH_Path path)

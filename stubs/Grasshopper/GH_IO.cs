@@ -1,6 +1,5 @@
 // Part of the plain stand-in for Rhino/Grasshopper/GH_IO (not the real product): GH_IO.Serialization, GH_IO.Types.
 using System.Collections.Generic;
-using System.Linq;
 
 namespace GH_IO.Serialization
 {
@@ -22,13 +21,7 @@ namespace GH_IO.Serialization
 
         public GH_Chunk() { }
 
-        public GH_Chunk(string name) { Name = name; }
-
         public string Name { get; set; }
-
-        public int ItemCount => m_items.Count;
-
-        public IEnumerable<string> ItemNames => m_items.Keys.ToList();
 
         public bool TryGetString(string item_name, ref string item_value)
         {

@@ -30,12 +30,7 @@ namespace Grasshopper.Kernel
     public interface IGH_DocumentObject
     {
         IGH_Attributes Attributes { get; set; }
-        Guid InstanceGuid { get; }
-        Guid ComponentGuid { get; }
-        string Name { get; set; }
         string NickName { get; set; }
-        string Description { get; set; }
-        void CreateAttributes();
         GH_Document OnPingDocument();
         void ExpireSolution(bool recompute);
     }
@@ -55,10 +50,7 @@ namespace Grasshopper.Kernel
 
     public interface IGH_Param : IGH_DocumentObject
     {
-        GH_ParamAccess Access { get; set; }
         bool Optional { get; set; }
-        /// <summary>The goo type the parameter holds.</summary>
-        Type Type { get; }
         IList<IGH_Param> Sources { get; }
         IList<IGH_Param> Recipients { get; }
         IGH_Structure VolatileData { get; }
@@ -81,21 +73,17 @@ namespace Grasshopper.Kernel
 
     public interface IGH_Component : IGH_DocumentObject
     {
-        string Category { get; set; }
-        string SubCategory { get; set; }
         GH_ComponentParamServer Params { get; }
     }
 
     public interface IGH_DataAccess
     {
-        int Iteration { get; }
         /// <summary>The first item of the input (goo unwrapped to T when T is not the goo type); false when there is none.</summary>
         bool GetData<T>(int index, ref T destination);
         /// <summary>All items of the input, added to list; false when there are none.</summary>
         bool GetDataList<T>(int index, List<T> list);
         bool GetDataTree<T>(int index, out GH_Structure<T> tree) where T : IGH_Goo;
         bool SetData(int index, object data);
-        bool SetDataList(int index, IEnumerable data);
         /// <summary>Accepts a Grasshopper.DataTree&lt;T&gt; or an IGH_Structure (null leaves the output empty).</summary>
         bool SetDataTree(int index, object tree);
     }
@@ -109,18 +97,14 @@ namespace Grasshopper.Kernel
         {
             Name = name;
             NickName = nickname;
-            Description = description;
             Category = category;
             SubCategory = subCategory;
         }
 
         public string Name { get; set; }
         public string NickName { get; set; }
-        public string Description { get; set; }
         public string Category { get; set; }
         public string SubCategory { get; set; }
-
-        public Guid InstanceGuid { get; internal set; } = Guid.NewGuid();
 
         public abstract Guid ComponentGuid { get; }
 
@@ -224,12 +208,6 @@ namespace Grasshopper.Kernel
             lock (m_messages) return m_messages.Where(m => m.Key == level).Select(m => m.Value).ToList();
         }
 
-        /// <summary>Every message with its level, in the order they came.</summary>
-        public IList<KeyValuePair<GH_RuntimeMessageLevel, string>> AllRuntimeMessages
-        {
-            get { lock (m_messages) return m_messages.ToList(); }
-        }
-
         /// <summary>The worst level among the messages (Blank when there are none).</summary>
         public GH_RuntimeMessageLevel RuntimeMessageLevel
         {
@@ -278,10 +256,6 @@ namespace Grasshopper.Kernel
                 m_list = list;
             }
 
-            public int ParamCount => m_list.Count;
-
-            public IGH_Param this[int index] => m_list[index];
-
             private int Add<T>(string name, string nickname, string description, GH_ParamAccess access) where T : class, IGH_Goo
             {
                 var p = new GH_Param<T>(name, nickname, description, access);
@@ -301,7 +275,6 @@ namespace Grasshopper.Kernel
             public int AddMeshParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<GH_Mesh>(name, nickname, description, access);
             public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<GH_Number>(name, nickname, description, access);
             public int AddPlaneParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<GH_Plane>(name, nickname, description, access);
-            public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<GH_Point>(name, nickname, description, access);
             public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<GH_String>(name, nickname, description, access);
             public int AddVectorParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<GH_Vector>(name, nickname, description, access);
         }
@@ -333,11 +306,9 @@ namespace Grasshopper.Kernel
 
         public GH_ParamAccess Access { get; set; }
         public bool Optional { get; set; }
-        public Type Type => typeof(T);
         public IList<IGH_Param> Sources => m_sources;
         public IList<IGH_Param> Recipients => m_recipients;
 
-        public GH_Structure<T> VolatileData => m_data;
         IGH_Structure IGH_Param.VolatileData => m_data;
         public int VolatileDataCount => m_data.DataCount;
 
@@ -449,8 +420,6 @@ namespace Grasshopper.Kernel
 
         public GH_DataAccess(GH_Component component) { m_component = component; }
 
-        public int Iteration => 0;
-
         private IGH_Param Input(int index) =>
             index >= 0 && index < m_component.Params.Input.Count ? m_component.Params.Input[index] : null;
 
@@ -519,26 +488,18 @@ namespace Grasshopper.Kernel
         public bool SetData(int index, object data) =>
             Put(index, p => p.AddVolatileData(new GH_Path(0), -1, data));
 
-        public bool SetDataList(int index, IEnumerable data) =>
-            Put(index, p => p.AddVolatileDataList(new GH_Path(0), data));
-
         public bool SetDataTree(int index, object tree) =>
             Put(index, p => p.AddVolatileDataTree(tree));
     }
 
     public class GH_DocObjectEventArgs : EventArgs
     {
-        public GH_DocObjectEventArgs(GH_Document document, IEnumerable<IGH_DocumentObject> objects)
+        public GH_DocObjectEventArgs(IEnumerable<IGH_DocumentObject> objects)
         {
-            Document = document;
             Objects = objects.ToList().AsReadOnly();
         }
 
-        public GH_Document Document { get; }
-
         public IReadOnlyList<IGH_DocumentObject> Objects { get; }
-
-        public int ObjectCount => Objects.Count;
     }
 
     /// <summary>Holds objects and solves the expired components, sources first.</summary>
@@ -557,24 +518,12 @@ namespace Grasshopper.Kernel
         /// <summary>Raised after every NewSolution that ran.</summary>
         public event EventHandler SolutionEnd;
 
-        public Guid DocumentID { get; } = Guid.NewGuid();
-
         public bool Enabled { get; set; } = true;
 
         /// <summary>A snapshot of the objects, in the order they were added.</summary>
         public IList<IGH_DocumentObject> Objects
         {
             get { lock (m_objects) return m_objects.ToList().AsReadOnly(); }
-        }
-
-        public int ObjectCount
-        {
-            get { lock (m_objects) return m_objects.Count; }
-        }
-
-        public IGH_DocumentObject FindObject(Guid instanceGuid)
-        {
-            lock (m_objects) return m_objects.FirstOrDefault(o => o.InstanceGuid == instanceGuid);
         }
 
         public bool AddObject(IGH_DocumentObject obj, bool update)
@@ -586,7 +535,7 @@ namespace Grasshopper.Kernel
                 m_objects.Add(obj);
             }
             if (obj is GH_DocumentObject d) d.m_document = this;
-            ObjectsAdded?.Invoke(this, new GH_DocObjectEventArgs(this, new[] { obj }));
+            ObjectsAdded?.Invoke(this, new GH_DocObjectEventArgs(new[] { obj }));
             if (update) NewSolution(false);
             return true;
         }
@@ -607,7 +556,7 @@ namespace Grasshopper.Kernel
                     foreach (var r in output.Recipients.ToList()) r.RemoveSource(output);
             }
             if (obj is GH_DocumentObject d) d.m_document = null;
-            ObjectsDeleted?.Invoke(this, new GH_DocObjectEventArgs(this, new[] { obj }));
+            ObjectsDeleted?.Invoke(this, new GH_DocObjectEventArgs(new[] { obj }));
             if (update) NewSolution(false);
             return true;
         }

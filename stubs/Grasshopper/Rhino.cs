@@ -11,8 +11,6 @@ namespace Rhino
     /// <summary>Rhino's command line; here the console.</summary>
     public static class RhinoApp
     {
-        public static void WriteLine(string message) => Console.WriteLine(message);
-
         public static void WriteLine(string format, object arg0) => Console.WriteLine(format, arg0);
     }
 }
@@ -90,8 +88,6 @@ namespace Rhino.Geometry
         public double DistanceTo(Point3d other) => (this - other).Length;
 
         public static Vector3d operator -(Point3d a, Point3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-        public static Point3d operator +(Point3d a, Vector3d v) => new Point3d(a.X + v.X, a.Y + v.Y, a.Z + v.Z);
-        public static Point3d operator -(Point3d a, Vector3d v) => new Point3d(a.X - v.X, a.Y - v.Y, a.Z - v.Z);
 
         public override string ToString() => Fmt.D(X) + "," + Fmt.D(Y) + "," + Fmt.D(Z);
     }
@@ -135,11 +131,8 @@ namespace Rhino.Geometry
         public static Vector3d CrossProduct(Vector3d a, Vector3d b) =>
             new Vector3d(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
 
-        public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-        public static Vector3d operator -(Vector3d a) => new Vector3d(-a.X, -a.Y, -a.Z);
         public static Vector3d operator *(Vector3d a, double t) => new Vector3d(a.X * t, a.Y * t, a.Z * t);
-        public static Vector3d operator *(double t, Vector3d a) => a * t;
         /// <summary>Dot product.</summary>
         public static double operator *(Vector3d a, Vector3d b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
 
@@ -168,8 +161,6 @@ namespace Rhino.Geometry
 
         public static Plane WorldXY => new Plane(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis);
 
-        public Point3d PointAt(double u, double v) => Origin + XAxis * u + YAxis * v;
-
         public override string ToString() =>
             "Plane(O=" + Origin + " X=" + XAxis + " Y=" + YAxis + " Z=" + ZAxis + ")";
     }
@@ -182,8 +173,6 @@ namespace Rhino.Geometry
 
         public Line(Point3d from, Point3d to) { From = from; To = to; }
 
-        public double Length => From.DistanceTo(To);
-
         public override string ToString() => "Line(" + From + " -> " + To + ")";
     }
 
@@ -194,8 +183,6 @@ namespace Rhino.Geometry
         public double Radius;
 
         public Circle(Plane plane, double radius) { Plane = plane; Radius = radius; }
-
-        public Point3d Center => Plane.Origin;
 
         public override string ToString() => "Circle(C=" + Plane.Origin + " N=" + Plane.ZAxis + " R=" + Fmt.D(Radius) + ")";
     }
@@ -209,8 +196,6 @@ namespace Rhino.Geometry
         public double Angle;
 
         public Arc(Plane plane, double radius, double angleRadians) { Plane = plane; Radius = radius; Angle = angleRadians; }
-
-        public Point3d Center => Plane.Origin;
 
         public override string ToString() =>
             "Arc(C=" + Plane.Origin + " N=" + Plane.ZAxis + " R=" + Fmt.D(Radius) + " A=" + Fmt.D(Angle) + ")";
@@ -265,9 +250,6 @@ namespace Rhino.Geometry
             SetData(r);
             return true;
         }
-
-        /// <summary>A new curve with its own copy of the geometry.</summary>
-        public abstract Curve DuplicateCurve();
     }
 
     [Serializable]
@@ -282,8 +264,6 @@ namespace Rhino.Geometry
         protected LineCurve(SerializationInfo info, StreamingContext context) : base(info, context) { }
 
         public Line Line => new Line(PointAtStart, PointAtEnd);
-
-        public override Curve DuplicateCurve() => new LineCurve(PointAtStart, PointAtEnd);
 
         public override string ToString() => "LineCurve(" + PointAtStart + " -> " + PointAtEnd + ")";
     }
@@ -311,8 +291,6 @@ namespace Rhino.Geometry
 
         public int Count => m_mesh.Coordinates.Length / 3;
 
-        public Point3d this[int index] => GeometryBase.PointIn(m_mesh.Coordinates, index);
-
         public int Add(double x, double y, double z)
         {
             var d = m_mesh.Coordinates;
@@ -322,8 +300,6 @@ namespace Rhino.Geometry
             m_mesh.Coordinates = n;
             return n.Length / 3 - 1;
         }
-
-        public int Add(Point3d p) => Add(p.X, p.Y, p.Z);
     }
 
     /// <summary>A single-face brep kept as its edges (straight segments, 6 doubles each) behind m_ptr.</summary>

@@ -9,7 +9,6 @@ namespace Grasshopper.Kernel.Types
     /// <summary>A value as Grasshopper carries it in its data trees.</summary>
     public interface IGH_Goo
     {
-        bool IsValid { get; }
         string TypeName { get; }
         /// <summary>The plain value inside.</summary>
         object ScriptVariable();
@@ -28,8 +27,6 @@ namespace Grasshopper.Kernel.Types
         protected GH_Goo(T value) { m_value = value; }
 
         public virtual T Value { get => m_value; set => m_value = value; }
-
-        public virtual bool IsValid => m_value != null;
 
         public virtual string TypeName => typeof(T).Name;
 
@@ -56,7 +53,6 @@ namespace Grasshopper.Kernel.Types
     public class GH_Point : GH_Goo<Point3d>, IGH_GeometricGoo
     {
         public GH_Point() { }
-        public GH_Point(Point3d value) : base(value) { }
         public override string TypeName => "Point";
     }
 
@@ -70,42 +66,36 @@ namespace Grasshopper.Kernel.Types
     public class GH_Line : GH_Goo<Line>, IGH_GeometricGoo
     {
         public GH_Line() { }
-        public GH_Line(Line value) : base(value) { }
         public override string TypeName => "Line";
     }
 
     public class GH_Arc : GH_Goo<Arc>, IGH_GeometricGoo
     {
         public GH_Arc() { }
-        public GH_Arc(Arc value) : base(value) { }
         public override string TypeName => "Arc";
     }
 
     public class GH_Plane : GH_Goo<Plane>, IGH_GeometricGoo
     {
         public GH_Plane() { }
-        public GH_Plane(Plane value) : base(value) { }
         public override string TypeName => "Plane";
     }
 
     public class GH_Circle : GH_Goo<Circle>, IGH_GeometricGoo
     {
         public GH_Circle() { }
-        public GH_Circle(Circle value) : base(value) { }
         public override string TypeName => "Circle";
     }
 
     public class GH_Curve : GH_Goo<Curve>, IGH_GeometricGoo
     {
         public GH_Curve() { }
-        public GH_Curve(Curve value) : base(value) { }
         public override string TypeName => "Curve";
     }
 
     public class GH_Mesh : GH_Goo<Mesh>, IGH_GeometricGoo
     {
         public GH_Mesh() { }
-        public GH_Mesh(Mesh value) : base(value) { }
         public override string TypeName => "Mesh";
     }
 
@@ -119,28 +109,24 @@ namespace Grasshopper.Kernel.Types
     public class GH_Boolean : GH_Goo<bool>
     {
         public GH_Boolean() { }
-        public GH_Boolean(bool value) : base(value) { }
         public override string TypeName => "Boolean";
     }
 
     public class GH_Number : GH_Goo<double>
     {
         public GH_Number() { }
-        public GH_Number(double value) : base(value) { }
         public override string TypeName => "Number";
     }
 
     public class GH_Integer : GH_Goo<int>
     {
         public GH_Integer() { }
-        public GH_Integer(int value) : base(value) { }
         public override string TypeName => "Integer";
     }
 
     public class GH_String : GH_Goo<string>
     {
         public GH_String() { }
-        public GH_String(string value) : base(value) { }
         public override string TypeName => "Text";
     }
 
@@ -148,7 +134,6 @@ namespace Grasshopper.Kernel.Types
     public class GH_ObjectWrapper : GH_Goo<object>
     {
         public GH_ObjectWrapper() { }
-        public GH_ObjectWrapper(object value) : base(GooConvert.Raw(value)) { }
         public override string TypeName => "Generic Data";
 
         public override bool CastFrom(object source)
