@@ -17,7 +17,6 @@
 #include <pthread.h>
 #include <semaphore.h>
 #include <stdint.h>
-#include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
 #include <sys/mman.h>
@@ -38,43 +37,17 @@ typedef struct
 
 /* ------------------------------------------------------------------ names */
 
-static uint64_t fnv1a(const char *s)
-{
-    uint64_t h = 1469598103934665603ULL;
-    for (; *s; ++s)
-    {
-        h ^= (unsigned char)*s;
-        h *= 1099511628211ULL;
-    }
-    return h;
-}
-
-/* prefix + text without '/', optionally lower-cased; a hash replaces the tail when too long. */
+/* prefix + text without '/', optionally lower-cased, cut to MAX_NAME (guid names always fit). */
 static void make_name(char *out, const char *prefix, const char *a, const char *b, int lower)
 {
-    char full[4096];
-    size_t n = 0;
+    size_t n = strlen(prefix);
+    memcpy(out, prefix, n);
     const char *parts[2] = { a ? a : "", b ? b : "" };
     for (int p = 0; p < 2; ++p)
-        for (const char *s = parts[p]; *s && n < sizeof full - 1; ++s)
-        {
-            if (*s == '/')
-                continue;
-            full[n++] = lower ? (char)tolower((unsigned char)*s) : *s;
-        }
-    full[n] = '\0';
-
-    size_t prefixLen = strlen(prefix);
-    if (prefixLen + n <= MAX_NAME)
-    {
-        memcpy(out, prefix, prefixLen);
-        memcpy(out + prefixLen, full, n + 1);
-        return;
-    }
-    /* cut and append a hash of the whole text so different long names stay different */
-    size_t keep = MAX_NAME - prefixLen - 17;
-    snprintf(out, MAX_NAME + 1, "%s%.*s_%016llx", prefix, (int)keep, full,
-             (unsigned long long)fnv1a(full));
+        for (const char *s = parts[p]; *s && n < MAX_NAME; ++s)
+            if (*s != '/')
+                out[n++] = lower ? (char)tolower((unsigned char)*s) : *s;
+    out[n] = '\0';
 }
 
 /* ----------------------------------------------------------------- events */

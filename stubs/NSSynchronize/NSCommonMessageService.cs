@@ -47,8 +47,6 @@ namespace NSSynchronize
         {
             lock (this.callLock)
             {
-                this.requestBuf.Clear();
-                this.messageBuf.Clear();
                 this.requestBuf.Add(request);
                 try
                 {
