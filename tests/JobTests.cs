@@ -5,6 +5,7 @@ using System.Drawing;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Threading.Tasks;
 using Evtanix;
 using GH_IO.Serialization;
 using Grasshopper;
@@ -71,6 +72,11 @@ namespace EvtanixConnection.Tests
             Assert.Equal(3, got.Cable.totalAmount);
             Assert.Equal(new[] { 1.5 }, JsonConvert.DeserializeObject<double[]>(got.Cable.details[0]));
             Assert.Equal(new[] { -2.25, 4.0 }, JsonConvert.DeserializeObject<double[]>(got.Cable.details[1]));
+
+            // overlapping launches of one card: each waits on its own message's event
+            var big = H.Launch<LaunchEvtanixDoubleComponent>(Enumerable.Range(0, 20000).Select(i => (object)(double)i).ToArray());
+            var launches = Enumerable.Range(0, 4).Select(i => Task.Run(() => big.LaunchMessageByCanvasProxy())).ToArray();
+            Assert.True(H.Wait(() => launches.All(t => t.IsCompleted)), "a launch waits on an event no one sets");
         }
 
         [Fact]
@@ -122,6 +128,12 @@ namespace EvtanixConnection.Tests
         public void Job06_Receive_ToGetElementsPlacesVectorSlotWithTheData()
         {
             H.NewDocument();
+            // slot cards placed before any message solve to an empty output
+            var placed = new GH_Component[] { new EvtanixVectorSlotComponent(), new EvtanixPlaneSlotComponent(), new EVTANIXCanvasSlotCard(),
+                new EvtanixArcSlotComponent(), new EvtanixBoolSlotComponent(), new EvtanixBrepSlotComponent(), new EvtanixCircleSlotComponent() };
+            H.AddAndSolve(placed);
+            Assert.All(placed, c => Assert.Empty(c.RuntimeMessages(GH_RuntimeMessageLevel.Error)));
+
             var instance = Guid.NewGuid();
             var vectors = new[] { new Vector3d(1, 2, 3), new Vector3d(-4, 5, 0.5), new Vector3d(0, 0, -1) };
             Assert.True(H.SendStructs(H.VectorSlot, instance, H.Cable(2, 1), vectors));
@@ -150,6 +162,14 @@ namespace EvtanixConnection.Tests
             Assert.Equal(new[] { slotInstance }, canvas.ComponentData.AllData());
             Assert.True(H.Wait(() => slot.Params.Input[0].Sources.Contains(canvas.Params.Output[0])));
             Assert.True(H.Wait(() => H.Out<Vector3d>(slot).SequenceEqual(new[] { new Vector3d(1, 1, 1) })));
+
+            // a tree of two branches (no event branch) from a canvas card that is not here
+            var twoBranches = H.Cable(1, 1);
+            twoBranches.details = new[] { JsonConvert.SerializeObject(new[] { slotInstance }), JsonConvert.SerializeObject(new[] { Guid.NewGuid() }) };
+            var otherInstance = Guid.NewGuid();
+            Assert.True(H.SendAsGama(H.CanvasSlot, otherInstance, twoBranches));
+            var other = H.Card<EVTANIXCanvasSlotCard>(otherInstance, c => c.ComponentData.BranchCount == 2);
+            Assert.Empty(H.Ui(() => other.RuntimeMessages(GH_RuntimeMessageLevel.Error)));
         }
 
         [Fact]

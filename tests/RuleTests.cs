@@ -57,7 +57,7 @@ namespace EvtanixConnection.Tests
         }
 
         [Fact]
-        public void EmptyInstanceGuid_FromADuplicateOrAReadWithoutOne_IsRenewedByTheNextSend()
+        public void DuplicateInstanceGuid_IsRenewedOnAdd_AndAnEmptyOneFromARead_ByTheNextSend()
         {
             H.NewDocument();
             var first = new LaunchEvtanixDoubleComponent { ConnectTo = Host.Gama.Port }; // no input: never sends
@@ -68,11 +68,11 @@ namespace EvtanixConnection.Tests
             Assert.Equal(Guid.Empty, read.EvtanixInstanceGuid);
 
             H.Ui(() => { H.Doc.AddObject(first, false); H.Doc.AddObject(duplicate, false); });
-            Assert.Equal(Guid.Empty, duplicate.EvtanixInstanceGuid);
+            Assert.NotEqual(Guid.Empty, duplicate.EvtanixInstanceGuid);
+            Assert.NotEqual(first.EvtanixInstanceGuid, duplicate.EvtanixInstanceGuid);
             H.AddAndSolve(read);
 
-            Assert.True(H.Wait(() => duplicate.EvtanixInstanceGuid != Guid.Empty && read.EvtanixInstanceGuid != Guid.Empty));
-            Assert.NotEqual(first.EvtanixInstanceGuid, duplicate.EvtanixInstanceGuid);
+            Assert.True(H.Wait(() => read.EvtanixInstanceGuid != Guid.Empty));
             Assert.NotEqual(read.EvtanixInstanceGuid, duplicate.EvtanixInstanceGuid);
             Assert.Equal("[2.0]", Host.Gama.From(duplicate.EvtanixInstanceGuid).Single().Cable.details[0]);
             Assert.Equal("[3.0]", Host.Gama.From(read.EvtanixInstanceGuid).Single().Cable.details[0]);
@@ -104,7 +104,7 @@ namespace EvtanixConnection.Tests
             {
                 Console.SetOut(console);
             }
-            Assert.Contains("Gama未启动，请启动Gama", printed.ToString());
+            Assert.Matches("Gama未启动，请启动Gama: .+", printed.ToString());
         }
 
         [Fact]
@@ -132,8 +132,19 @@ namespace EvtanixConnection.Tests
                     Assert.Equal(edges[i].PointAtEnd, edges[(i + 1) % 4].PointAtStart);
             }
             Assert.Equal(new Point3d(3, 1, 0), H.Out<Brep>(card)[1].Edges[1].PointAtEnd);
+
+            // edges that do not close: the card still solves and signals
+            var open = Brep.CreateTrimmedPlane(Plane.WorldXY, new Curve[]
+            {
+                new LineCurve(new Point3d(0, 0, 0), new Point3d(1, 0, 0)),
+                new LineCurve(new Point3d(1, 0, 0), new Point3d(1, 1, 0)),
+                new LineCurve(new Point3d(5, 5, 0), new Point3d(6, 5, 0)),
+            });
+            var openPtr = new[] { (IntPtr)EvtanixDataManager.ConvertGHBrepToIntPtr(new GH_Brep(open)) };
+            Assert.True(H.SendAsGama(H.BrepSlot, Guid.NewGuid(), H.Cable(1), openPtr), "the brep slot card did not signal");
             GC.KeepAlive(ordered);
             GC.KeepAlive(scrambled);
+            GC.KeepAlive(open);
         }
     }
 }

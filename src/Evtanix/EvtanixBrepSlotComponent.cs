@@ -40,7 +40,7 @@ namespace Evtanix
         protected override void SolveInstance(IGH_DataAccess DA)
         {
             base.SolveInstance(DA);
-            CreatedBy = message.messageFromPort;
+            CreatedBy = message?.messageFromPort ?? CreatedBy;
         }
 
         protected override System.Drawing.Bitmap Icon => ZallaLin.Properties.Resources.BrepExport.ToBitmap();

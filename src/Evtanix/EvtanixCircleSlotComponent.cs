@@ -32,7 +32,7 @@ namespace Evtanix
             base.SolveInstance(DA);
             // Reads the sending port from the message the base class handled, so this must follow
             // base.SolveInstance.
-            CreatedBy = message.messageFromPort;
+            CreatedBy = message?.messageFromPort ?? CreatedBy;
         }
         protected override System.Drawing.Bitmap Icon => ZallaLin.Properties.Resources.ExportCircle.ToBitmap();
 

@@ -173,7 +173,7 @@ namespace Evtanix
                     //if has same id:
                     if (HasSameGuid(componentItem))
                     {
-                        componentItem.EvtanixInstanceGuid = new Guid();
+                        componentItem.EvtanixInstanceGuid = Guid.NewGuid();
                     }
 
                     m_instance.EvtanixMessageReceived += componentItem.HandleEvtanixMessage;

@@ -261,6 +261,7 @@ namespace Evtanix
                 data += Marshal.SizeOf(typeof(T));
             }
 
+            UnsafeEvtanixDiapatcherMethods.FreeRhinoObjectHandler(pFree);
             return objects;
         }
 
@@ -420,6 +421,7 @@ namespace Evtanix
                 usedIndex.Add(0);
                 while (endPoint.DistanceTo(startPoint) > 0.1)
                 {
+                    int usedBefore = usedIndex.Count;
                     for (int t = 0; t < curves.Count; t++)
                     {
                         if (usedIndex.Contains(t))
@@ -445,6 +447,8 @@ namespace Evtanix
                             break;
                         }
                     }
+                    if (usedIndex.Count == usedBefore)
+                        break;//——没有相连的曲线，边界不闭合
                 }//——出while处理完毕一个闭合面片
 
                 var wallLayoutFaces = new List<Curve>();

@@ -160,7 +160,7 @@ namespace Evtanix
 
         public void SetInitCode(string code)
         {
-            this.m_EvtanixInstanceGuid = Guid.Parse(code);
+            Guid.TryParse(code, out this.m_EvtanixInstanceGuid);
         }
 
         public Guid EvtanixInstanceGuid { get => m_EvtanixInstanceGuid; set => m_EvtanixInstanceGuid = value; }

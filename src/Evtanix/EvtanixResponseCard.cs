@@ -24,7 +24,7 @@ namespace Evtanix
         /// protected override void SolveInstance(IGH_DataAccess DA)
         /// {
         ///    base.SolveInstance(DA);
-        ///    CreatedBy = message.messageFromPort;
+        ///    CreatedBy = message?.messageFromPort ?? CreatedBy;
         /// } 
         /// </code>
         /// </summary>

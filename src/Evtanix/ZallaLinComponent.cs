@@ -179,7 +179,7 @@ namespace Evtanix
                 exportDataMS.Write(bytes, 0, bytes.Length);
                 exportDataMS.Seek(0, System.IO.SeekOrigin.Begin);
 
-                var formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+                var formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter { Binder = new ZallaLin.Grasshopper.Components.ZallaLinComponent<T>.BranchDataBinder() };
                 var objList = (List<List<T>>)formatter.Deserialize(exportDataMS);
                 List<string> pathName = JsonConvert.DeserializeObject<List<string>>(exportPathDataString);
 

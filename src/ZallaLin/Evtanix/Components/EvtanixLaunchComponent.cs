@@ -89,10 +89,10 @@ namespace ZallaLin.Evtanix.Components
                 EvtanixInstanceGuid = Guid.NewGuid();
             }
 
-            // The completion event is named after sendEventMessage, which SetCableMessage has just
-            // regenerated, so it has to be created after that call and before sending, or the
-            // canvas's signal could come before anyone waits for it.
-            var ptrWait = UnsafeEvtanixDiapatcherMethods.CreateEVTANIXEvent(sendEventMessage.ToString());
+            // The completion event is named after this message's sendMessageId (not the shared
+            // sendEventMessage field, which an overlapping solve may regenerate), and it has to be
+            // created before sending, or the canvas's signal could come before anyone waits for it.
+            var ptrWait = UnsafeEvtanixDiapatcherMethods.CreateEVTANIXEvent(message.sendMessageId.ToString());
             var ptrs = SendObjectPtrs(geoObjList, convertFun, 10001UL, message, ComponentGuid, EvtanixInstanceGuid, this.ConnectTo);
 
 
@@ -171,7 +171,7 @@ namespace ZallaLin.Evtanix.Components
 
             // This is created before SendObjectDetails for the same reason: the wait handle must
             // exist before the canvas can answer.
-            var ptr = UnsafeEvtanixDiapatcherMethods.CreateEVTANIXEvent(sendEventMessage.ToString());
+            var ptr = UnsafeEvtanixDiapatcherMethods.CreateEVTANIXEvent(message.sendMessageId.ToString());
 
             SendObjectDetails(10001UL, message, this.ComponentGuid, EvtanixInstanceGuid, this.ConnectTo);
 
@@ -289,8 +289,9 @@ namespace ZallaLin.Evtanix.Components
 
         public void SetInitCode(string code)
         {
-            // Guid.Parse throws on text that is not a GUID.
-            EvtanixInstanceGuid = Guid.Parse(code);
+            // Text that is not a GUID gives Guid.Empty, which the next send replaces.
+            Guid.TryParse(code, out Guid instanceGuid);
+            EvtanixInstanceGuid = instanceGuid;
         }
 
         public override bool Read(GH_IReader reader)

@@ -242,10 +242,11 @@ namespace ZallaLin.Evtanix.Components
                 catch (Exception ex)
                     {
 
-                    // Any exception, not only a missing Evtanix, is reported with this message. The
-                    // handle is set here but not closed.
-                    RhinoApp.WriteLine("Gama未启动，请启动Gama", ex.Message);
+                    // Any exception, not only a missing Evtanix, is reported with this message and
+                    // its own text. The handle is set and closed here too.
+                    RhinoApp.WriteLine("Gama未启动，请启动Gama: {0}", ex.Message);
                     UnsafeEvtanixDiapatcherMethods.SetEVTANIXEvent(receiveMessageEvent);
+                    UnsafeEvtanixDiapatcherMethods.CloseEVTANIXEvent(receiveMessageEvent);
                     
                     }
 

@@ -36,7 +36,7 @@ namespace ZallaLin.Grasshopper.Components
 
         protected override void SolveInstance(IGH_DataAccess DA)
         {
-            this.CreatedBy = base.message.messageFromPort;
+            this.CreatedBy = base.message?.messageFromPort ?? this.CreatedBy;
             MessageEvent evtanixIncomingDataEvent = null;
             bool canvasEventIsNull = DA.GetData(0, ref evtanixIncomingDataEvent);
 
@@ -61,7 +61,7 @@ namespace ZallaLin.Grasshopper.Components
         {
             List<IGH_DocumentObject> documentObjects = EvtanixComponentManager.Instance.evtanixComponents;
             bool componentReceiving = false;
-            if (ComponentData.Paths.Count < 2) return;
+            if (ComponentData.Paths.Count < 3) return;
             var LaunchEvtanixCanvasComponents = ComponentData?.Branch(1);
             if (LaunchEvtanixCanvasComponents == null) return;
 
@@ -92,7 +92,7 @@ namespace ZallaLin.Grasshopper.Components
         private void WaitForMessageSent()
         {
             #region 判断是否进入等待状态
-            bool canvasComponentOutputConnectedExisted = GetOutputSideComponents().Count() == componentData.Branch(0).Count();
+            bool canvasComponentOutputConnectedExisted = componentData.BranchCount > 0 && GetOutputSideComponents().Count() == componentData.Branch(0).Count();
             if (!canvasComponentOutputConnectedExisted) return;
             #endregion
 

@@ -33,7 +33,7 @@ namespace ZallaLin.Grasshopper.Components
         protected override void SolveInstance(IGH_DataAccess DA)
         {
             base.SolveInstance(DA);
-            this.CreatedBy = base.message.messageFromPort;
+            this.CreatedBy = base.message?.messageFromPort ?? this.CreatedBy;
         }
 
         protected override Bitmap Icon => Properties.Resources.PlaneExport.ToBitmap();

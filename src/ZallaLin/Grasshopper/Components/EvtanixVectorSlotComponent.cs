@@ -45,8 +45,8 @@ namespace ZallaLin.Grasshopper.Components
         {
 
             base.SolveInstance(DA);
-            // Must run after base.SolveInstance, which is where message is filled for this solve.
-            CreatedBy = message.messageFromPort;
+            // message is filled by HandleEvtanixMessage or SetInitCode; a card placed before any message has none.
+            CreatedBy = message?.messageFromPort ?? CreatedBy;
         }
 
         protected override Bitmap Icon => Resources.VectorExport.ToBitmap();

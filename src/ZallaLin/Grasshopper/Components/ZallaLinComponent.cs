@@ -280,7 +280,7 @@ namespace ZallaLin.Grasshopper.Components
 
         public override void CreateAttributes() => this.m_attributes = new RecieveCardLayout<T>(this);
 
-        private sealed class BranchDataBinder : SerializationBinder
+        internal sealed class BranchDataBinder : SerializationBinder
         {
             public override Type BindToType(string assemblyName, string typeName)
             {
