@@ -1,4 +1,4 @@
-// The rules and error paths the jobs rest on.
+// The rules and error paths the features rest on.
 using System;
 using System.IO;
 using System.Linq;

@@ -1,4 +1,4 @@
-// One test per job of PLAN.md (job 10, the WPF window, is not run here), through the plug-in's own code.
+// One test per feature in the README (choosing the Gama instance, a WPF window, is not run here), through the plug-in's own code.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -21,10 +21,10 @@ using ZallaLin.Grasshopper.Components;
 namespace EvtanixConnection.Tests
 {
     [Collection("Host")]
-    public class JobTests
+    public class FeatureTests
     {
         [Fact]
-        public void Job01_Load_EveryCardConstructsWithParamsAndIcon()
+        public void Load_EveryCardConstructsWithParamsAndIcon()
         {
             Assembly plugin = typeof(EvtanixConnectionInfo).Assembly;
             Type[] types;
@@ -51,14 +51,14 @@ namespace EvtanixConnection.Tests
         }
 
         [Fact]
-        public void Job02_Serve_AnswersHealthCheck()
+        public void Serve_AnswersHealthCheck()
         {
             Assert.InRange(EvtanixComponentManager.portId, 51121, 65535);
             Assert.Equal(GeoMessageType.HealthCheck, H.HealthCheck().GeoType);
         }
 
         [Fact]
-        public void Job03_SendValues_DoubleBranchesReachGamaPathByPath()
+        public void SendValues_DoubleBranchesReachGamaPathByPath()
         {
             H.NewDocument();
             var card = H.Launch<LaunchEvtanixDoubleComponent>(new object[] { 1.5 }, new object[] { -2.25, 4.0 });
@@ -80,7 +80,7 @@ namespace EvtanixConnection.Tests
         }
 
         [Fact]
-        public void Job04_SendGeometry_ArcCopiesAndBrepPointerReachGama()
+        public void SendGeometry_ArcCopiesAndBrepPointerReachGama()
         {
             H.NewDocument();
             var arcs = new[] { new Arc(Plane.WorldXY, 2, Math.PI), new Arc(new Plane(new Point3d(1, 2, 3), Vector3d.XAxis, Vector3d.ZAxis), 3, 0.5) };
@@ -102,7 +102,7 @@ namespace EvtanixConnection.Tests
         }
 
         [Fact]
-        public void Job05_SendCanvas_LaunchesWiredCardsThenSendsGuidTree()
+        public void SendCanvas_LaunchesWiredCardsThenSendsGuidTree()
         {
             H.NewDocument();
             var ints = H.Launch<LaunchEvtanixIntComponent>(new object[] { 7, 42 });
@@ -125,7 +125,7 @@ namespace EvtanixConnection.Tests
         }
 
         [Fact]
-        public void Job06_Receive_ToGetElementsPlacesVectorSlotWithTheData()
+        public void Receive_ToGetElementsPlacesVectorSlotWithTheData()
         {
             H.NewDocument();
             // slot cards placed before any message solve to an empty output
@@ -146,7 +146,7 @@ namespace EvtanixConnection.Tests
         }
 
         [Fact]
-        public void Job07_ReceiveCanvas_WiresTheListedSlotCardUnderIt()
+        public void ReceiveCanvas_WiresTheListedSlotCardUnderIt()
         {
             H.NewDocument();
             var slotInstance = Guid.NewGuid();
@@ -173,7 +173,7 @@ namespace EvtanixConnection.Tests
         }
 
         [Fact]
-        public void Job08_TrackCards_AddedRemovedAndOpenedDocuments()
+        public void TrackCards_AddedRemovedAndOpenedDocuments()
         {
             var doc = H.NewDocument();
             var launch = new LaunchEvtanixDoubleComponent();
@@ -196,7 +196,7 @@ namespace EvtanixConnection.Tests
         }
 
         [Fact]
-        public void Job09_SaveAndReopen_KeepsDataTreeAndInstanceGuid()
+        public void SaveAndReopen_KeepsDataTreeAndInstanceGuid()
         {
             H.NewDocument();
             var instance = Guid.NewGuid();
@@ -222,7 +222,7 @@ namespace EvtanixConnection.Tests
         }
 
         [Fact]
-        public void Job11_SlotCardDrawsInstanceNumberTopLeft()
+        public void SlotCardDrawsInstanceNumberTopLeft()
         {
             var doc = H.NewDocument();
             int before = H.Ui(InkTopLeft);
@@ -250,7 +250,7 @@ namespace EvtanixConnection.Tests
         }
 
         [Fact]
-        public void Job12_SendStringMessage_QueuesOnTheManager()
+        public void SendStringMessage_QueuesOnTheManager()
         {
             Guid receiver = Guid.NewGuid(), additional = Guid.NewGuid();
             new EvtanixMessage().SendStringMessage(7UL, "text", receiver, additional);
@@ -263,7 +263,7 @@ namespace EvtanixConnection.Tests
         }
 
         [Fact]
-        public void Job13_DataManager_SerializeRoundTripCloneAndConvert()
+        public void DataManager_SerializeRoundTripCloneAndConvert()
         {
             var plane = new Plane(new Point3d(1, 2, 3), new Vector3d(0, 1, 0), new Vector3d(0, 0, 1));
             Assert.Equal(plane, EvtanixDataManager.DeSerializeObjects<Plane>(EvtanixDataManager.SerializeObjects(plane)));
