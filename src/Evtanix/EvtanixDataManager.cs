@@ -366,9 +366,9 @@ namespace Evtanix
                 var curve = new LineCurve();
 
                 Type type = curve.GetType();
-                FieldInfo fieldOne = type.BaseType.BaseType.BaseType.GetField("m_ptr", BindingFlags.Instance | BindingFlags.NonPublic);
-                if (fieldOne != null)
-                    fieldOne.SetValue(curve, objPtr);
+                FieldInfo mptr = type.BaseType.BaseType.BaseType.GetField("m_ptr", BindingFlags.Instance | BindingFlags.NonPublic);
+                if (mptr != null)
+                    mptr.SetValue(curve, objPtr);
                 curves[i] = curve;
 
                 data += Marshal.SizeOf(typeof(IntPtr));
@@ -404,9 +404,9 @@ namespace Evtanix
 
                 Brep evtanixBrep = new Brep();
                 Type type = evtanixBrep.GetType();
-                FieldInfo fieldOne = type.BaseType.BaseType.GetField("m_ptr", BindingFlags.Instance | BindingFlags.NonPublic);
-                if (fieldOne != null)
-                    fieldOne.SetValue(evtanixBrep, objPtr);
+                FieldInfo mptr = type.BaseType.BaseType.GetField("m_ptr", BindingFlags.Instance | BindingFlags.NonPublic);
+                if (mptr != null)
+                    mptr.SetValue(evtanixBrep, objPtr);
 
                 //——获取只有一个面的Brep上面所有的边界线
                 var curves = evtanixBrep.Edges.Select(q => q.DuplicateCurve()).ToList();
@@ -451,12 +451,12 @@ namespace Evtanix
                         break;//——没有相连的曲线，边界不闭合
                 }//——出while处理完毕一个闭合面片
 
-                var wallLayoutFaces = new List<Curve>();
+                var boundaryCurves = new List<Curve>();
                 for (int a = 0; a < usedIndex.Count; a++)
-                    wallLayoutFaces.Add(curves[usedIndex[a]]);
+                    boundaryCurves.Add(curves[usedIndex[a]]);
 
-                var splitBrep = Brep.CreateTrimmedPlane(worldXY, wallLayoutFaces);
-                breps[i] = splitBrep;
+                var trimmedBrep = Brep.CreateTrimmedPlane(worldXY, boundaryCurves);
+                breps[i] = trimmedBrep;
             }
 
             UnsafeEvtanixDiapatcherMethods.FreeRhinoObjectHandler(pFree);
@@ -483,12 +483,12 @@ namespace Evtanix
             for (int i = 0; i < size; ++i)
             {
                 nint objPtr = (nint)Marshal.PtrToStructure(data, typeof(IntPtr));
-                Mesh curvePtr = new Mesh();
-                Type type = curvePtr.GetType();
-                FieldInfo fieldOne = type.BaseType.BaseType.GetField("m_ptr", BindingFlags.Instance | BindingFlags.NonPublic);
-                if (fieldOne != null)
-                    fieldOne.SetValue(curvePtr, objPtr);
-                meshes[i] = curvePtr;
+                Mesh mesh = new Mesh();
+                Type type = mesh.GetType();
+                FieldInfo mptr = type.BaseType.BaseType.GetField("m_ptr", BindingFlags.Instance | BindingFlags.NonPublic);
+                if (mptr != null)
+                    mptr.SetValue(mesh, objPtr);
+                meshes[i] = mesh;
                 data += Marshal.SizeOf(typeof(IntPtr));
             }
 

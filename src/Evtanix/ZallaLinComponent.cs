@@ -169,10 +169,10 @@ namespace Evtanix
             string exportPathDataString = string.Empty;
             const string dataName = "transferdata";
             const string pathDataName = "pathData";
-            bool flag1 = reader.TryGetString(dataName, ref exportDataString);
-            bool flag2 = flag1 && reader.TryGetString(pathDataName, ref exportPathDataString);
+            bool hasData = reader.TryGetString(dataName, ref exportDataString);
+            bool hasPathData = hasData && reader.TryGetString(pathDataName, ref exportPathDataString);
 
-            if (flag1 && flag2)
+            if (hasData && hasPathData)
             {
                 byte[] bytes = Convert.FromBase64String(exportDataString);
                 System.IO.MemoryStream exportDataMS = new System.IO.MemoryStream();

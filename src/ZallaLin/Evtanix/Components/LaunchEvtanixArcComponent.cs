@@ -163,9 +163,9 @@ namespace ZallaLin.Evtanix.Components
         {
 
          
-            List<GH_ObjectWrapper> rp = new List<GH_ObjectWrapper>();
+            List<GH_ObjectWrapper> pulses = new List<GH_ObjectWrapper>();
             // With no pulse data nothing is launched and no output is set.
-            if (!DA.GetDataList<GH_ObjectWrapper>(0, rp))
+            if (!DA.GetDataList<GH_ObjectWrapper>(0, pulses))
             {
                 return;
             }
@@ -217,7 +217,7 @@ namespace ZallaLin.Evtanix.Components
             
                var receiveMessageEvent=UnsafeEvtanixDiapatcherMethods.CreateEVTANIXEvent(receiveEventMessage.ToString());
                 // Sending runs off the UI thread so the canvas does not block while Evtanix answers.
-                System.Threading.Thread nT = new((System.Threading.ThreadStart)(() =>
+                System.Threading.Thread sendThread = new((System.Threading.ThreadStart)(() =>
                 {
                 try
                     {
@@ -252,7 +252,7 @@ namespace ZallaLin.Evtanix.Components
 
 
                 }));
-                nT.Start();
+                sendThread.Start();
 
             global::Evtanix.MessageEvent messageEvent = new MessageEvent();
             messageEvent.eventHandler = outPutReceiveEvent;
@@ -278,16 +278,16 @@ namespace ZallaLin.Evtanix.Components
                     // Cards whose data has fewer than three branches have no event branch and are
                     // skipped.
                     if(canvasCardItem.ComponentData.BranchCount<3) continue;
-                   var receiveProxyIsRegister = canvasCardItem.ComponentData?.Branch(1);
-                    if (receiveProxyIsRegister == null) continue;
-                    if (receiveProxyIsRegister.Contains(this.EvtanixInstanceGuid))
+                   var registeredLaunchGuids = canvasCardItem.ComponentData?.Branch(1);
+                    if (registeredLaunchGuids == null) continue;
+                    if (registeredLaunchGuids.Contains(this.EvtanixInstanceGuid))
                     {
                         // Branch 2 is expected to hold exactly one event guid; only the first item
                         // is used.
                         var eventGuid = canvasCardItem.ComponentData.Branch(2).First();
-                        var eventName = UnsafeEvtanixDiapatcherMethods.OpenEVTANIXEvent(eventGuid.ToString());
-                        UnsafeEvtanixDiapatcherMethods.SetEVTANIXEvent(eventName);
-                        UnsafeEvtanixDiapatcherMethods.CloseEVTANIXEvent(eventName);
+                        var eventHandle = UnsafeEvtanixDiapatcherMethods.OpenEVTANIXEvent(eventGuid.ToString());
+                        UnsafeEvtanixDiapatcherMethods.SetEVTANIXEvent(eventHandle);
+                        UnsafeEvtanixDiapatcherMethods.CloseEVTANIXEvent(eventHandle);
                     }
 
                 }

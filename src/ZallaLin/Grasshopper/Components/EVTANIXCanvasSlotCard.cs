@@ -38,7 +38,7 @@ namespace ZallaLin.Grasshopper.Components
         {
             this.CreatedBy = base.message?.messageFromPort ?? this.CreatedBy;
             MessageEvent evtanixIncomingDataEvent = null;
-            bool canvasEventIsNull = DA.GetData(0, ref evtanixIncomingDataEvent);
+            bool canvasEventReceived = DA.GetData(0, ref evtanixIncomingDataEvent);
 
             if (RebuildComponent())
             {
@@ -46,7 +46,7 @@ namespace ZallaLin.Grasshopper.Components
             }
             SetOriginCardConditions();
 
-            if (canvasEventIsNull)
+            if (canvasEventReceived)
             {
                 WaitForMessageBack(evtanixIncomingDataEvent);
             }

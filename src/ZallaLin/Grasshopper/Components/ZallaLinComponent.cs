@@ -203,9 +203,9 @@ namespace ZallaLin.Grasshopper.Components
         public GH_Version Version => this.mVersion;
         public void SetInitCode(string code)
         {
-            EvtanixMessageEventArgs a = JsonConvert.DeserializeObject<EvtanixMessageEventArgs>(code);
-            this.message = a;
-            this.EvtanixInstanceGuid = a.instanceGuid;
+            EvtanixMessageEventArgs e = JsonConvert.DeserializeObject<EvtanixMessageEventArgs>(code);
+            this.message = e;
+            this.EvtanixInstanceGuid = e.instanceGuid;
 
             Instances.DocumentEditor.Invoke((EventHandler)((o, eArgs) => ExpireSolution(true)));
 
