@@ -91,11 +91,6 @@ namespace Evtanix
             {
                 Instances.DocumentEditor.BeginInvoke(new EventHandler(delegate {
                     string dataStr = JsonConvert.SerializeObject(externalMessage);
-                    float x = Instances.ActiveCanvas.Viewport.VisibleRegion.Location.X - Instances.ActiveCanvas.Viewport.VisibleRegion.Size.Width;
-                    float y = Instances.ActiveCanvas.Viewport.VisibleRegion.Location.Y - Instances.ActiveCanvas.Viewport.VisibleRegion.Size.Height;
-                    PointF PointF = new PointF();
-                    PointF.X = x;
-                    PointF.Y = y;
                     if (Instances.ActiveCanvas.Document != null)
                     {
                         Instances.ActiveCanvas.Document.Enabled = true;
@@ -250,11 +245,10 @@ namespace Evtanix
         void RunGrpcServer()
         {
             messageService = new NSCommonMessageService();
-            ServiceDelegate taskDele = new ServiceDelegate(BrocastGrpcMessages);
-            messageService.RegisterServiceDelegate(taskDele);
+            messageService.RegisterServiceDelegate(BrocastGrpcMessages);
             NSSynchronizeServer.RegisterService(messageService);
             ServerMonitor.GetCurrentNonOccupiedPort("Rhino", ref EvtanixComponentManager.portId);
-            NSSynchronizeServer.StartServer((ushort)(EvtanixComponentManager.portId));
+            NSSynchronizeServer.StartServer((ushort)EvtanixComponentManager.portId);
 
         }
 

@@ -52,12 +52,10 @@ namespace Evtanix
                     break;
             }
 
-            FieldInfo[] fieldInfo = type.GetFields(BindingFlags.NonPublic | BindingFlags.Instance);
             FieldInfo mptr = type.GetField("m_ptr", BindingFlags.Instance | BindingFlags.NonPublic);
             if (mptr != null)
             {
-                nint ptr = (nint)mptr.GetValue(spineCurve);
-                return ptr;
+                return (nint)mptr.GetValue(spineCurve);
             }
 
             return IntPtr.Zero;
@@ -80,12 +78,10 @@ namespace Evtanix
                     break;
             }
 
-            FieldInfo[] fieldInfo = type.GetFields(BindingFlags.NonPublic | BindingFlags.Instance);
             FieldInfo mptr = type.GetField("m_ptr", BindingFlags.Instance | BindingFlags.NonPublic);
             if (mptr != null)
             {
-                nint ptr = (nint)mptr.GetValue(evtanixMesh);
-                return ptr;
+                return (nint)mptr.GetValue(evtanixMesh);
             }
 
             return IntPtr.Zero;
@@ -108,12 +104,10 @@ namespace Evtanix
                     break;
             }
 
-            FieldInfo[] fieldInfo = type.GetFields(BindingFlags.NonPublic | BindingFlags.Instance);
             FieldInfo mptr = type.GetField("m_ptr", BindingFlags.Instance | BindingFlags.NonPublic);
             if (mptr != null)
             {
-                nint ptr = (nint)mptr.GetValue(evtanixBrep);
-                return ptr;
+                return (nint)mptr.GetValue(evtanixBrep);
             }
 
             return IntPtr.Zero;
@@ -256,8 +250,7 @@ namespace Evtanix
                 return null;
             for (int i = 0; i < size; ++i)
             {
-                T o = (T)Marshal.PtrToStructure(data, typeof(T));
-                objects[i] = o;
+                objects[i] = (T)Marshal.PtrToStructure(data, typeof(T));
                 data += Marshal.SizeOf(typeof(T));
             }
 
@@ -538,12 +531,11 @@ namespace Evtanix
             }
 
             IFormatter formatter = new BinaryFormatter();
-            Stream stream = new MemoryStream();
+            MemoryStream stream = new MemoryStream();
             using (stream)
             {
                 formatter.Serialize(stream, source);
-                string str = Convert.ToBase64String(((MemoryStream)stream).ToArray());
-                return str;
+                return Convert.ToBase64String(stream.ToArray());
 
             }
         }

@@ -40,8 +40,7 @@ namespace Evtanix
         public void SolveEvtanixInstance<T>(IGH_DataAccess DA, Func<T, IntPtr> convertFun, bool freeUnmanagedRegion = true) where T : IGH_Goo
         {
             GH_Structure<T> geoObjs = new GH_Structure<T>();
-            var flag = DA.GetDataTree(0, out geoObjs);
-            if (!flag)
+            if (!DA.GetDataTree(0, out geoObjs))
             {
                 return;
             }
@@ -80,8 +79,7 @@ namespace Evtanix
         public void SolveEvtanixInstance<TGh, TSys>(IGH_DataAccess DA, Func<TGh, TSys> convertFun, bool freeUnmanagedRegion = true) where TGh : IGH_Goo
         {
             GH_Structure<TGh> geoObjs = new GH_Structure<TGh>();
-            var flag = DA.GetDataTree(0, out geoObjs);
-            if (!flag)
+            if (!DA.GetDataTree(0, out geoObjs))
             {
                 return;
             }
@@ -96,8 +94,7 @@ namespace Evtanix
                 {
                     geoObjListJson.Add(convertFun(geoObjList[objIndex]));
                 }
-                string geoObjListJsonString = JsonConvert.SerializeObject(geoObjListJson);
-                cableMessage.details[branchIndex] = geoObjListJsonString;
+                cableMessage.details[branchIndex] = JsonConvert.SerializeObject(geoObjListJson);
                 cableMessage.pathName[branchIndex] = geoObjs.Paths[branchIndex].ToString();
                 cableMessage.id[branchIndex] = branchIndex;
                 cableMessage.num[branchIndex] = geoObjs.Branches[branchIndex].Count;
@@ -116,17 +113,11 @@ namespace Evtanix
         {
             IPgwRemoteMessageProtocol.CableMessage cableMessage = new IPgwRemoteMessageProtocol.CableMessage();
             int branchCount = geoObjs.Branches.Count;
-            string[] pathName = new string[branchCount];
-            int[] id = new int[branchCount];
-            int[] num = new int[branchCount];
-            string[] details = new string[branchCount];
-            int totalamount = 0;
-
-            cableMessage.pathName = pathName;
-            cableMessage.id = id;
-            cableMessage.num = num;
-            cableMessage.details = details;
-            cableMessage.totalAmount = totalamount;
+            cableMessage.pathName = new string[branchCount];
+            cableMessage.id = new int[branchCount];
+            cableMessage.num = new int[branchCount];
+            cableMessage.details = new string[branchCount];
+            cableMessage.totalAmount = 0;
             return cableMessage;
         }
 
@@ -142,9 +133,7 @@ namespace Evtanix
             IntPtr[] ptrs = new IntPtr[geoObjList.Count];
             for (int objIndex = 0; objIndex < geoObjList.Count; objIndex++)
             {
-                T geoObj = geoObjList[objIndex];
-                IntPtr ptr = convertFun.Invoke(geoObj);
-                ptrs[objIndex] = ptr;
+                ptrs[objIndex] = convertFun.Invoke(geoObjList[objIndex]);
             }
             string messageContentJson = JsonConvert.SerializeObject(message);
 

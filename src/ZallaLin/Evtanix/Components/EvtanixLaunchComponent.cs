@@ -154,8 +154,7 @@ namespace ZallaLin.Evtanix.Components
                 }
                 // Each branch is serialized separately, so details[i] is a JSON string that is
                 // nested again inside the message JSON.
-                var objectDetail = JsonConvert.SerializeObject(datas);
-                message.details[i] = objectDetail;
+                message.details[i] = JsonConvert.SerializeObject(datas);
                 message.pathName[i] = dataObjs.Paths[i].ToString();
                 message.id[i] = i;
                 message.num[i] = pathObj.Count;
@@ -194,8 +193,7 @@ namespace ZallaLin.Evtanix.Components
                 task.Start();
             }
 
-            var eveSend = new MessageEvent();
-            DA.SetData(0, eveSend);
+            DA.SetData(0, new MessageEvent());
         }
 
         public virtual void LaunchMessageByCanvasProxy()
@@ -230,18 +228,11 @@ namespace ZallaLin.Evtanix.Components
 
             int pathCount = geoObjs.PathCount;
 
-            var paths = new string[pathCount];
-            var id = new int[pathCount];
-            var num = new int[pathCount];
-            var details = new string[pathCount];
-
-            var totalAmount = 0;
-
-            message.pathName = paths;
-            message.id = id;
-            message.num = num;
-            message.details = details;
-            message.totalAmount = totalAmount;
+            message.pathName = new string[pathCount];
+            message.id = new int[pathCount];
+            message.num = new int[pathCount];
+            message.details = new string[pathCount];
+            message.totalAmount = 0;
 
             sendEventMessage = Guid.NewGuid();
 

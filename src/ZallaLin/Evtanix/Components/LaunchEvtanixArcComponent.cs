@@ -217,7 +217,7 @@ namespace ZallaLin.Evtanix.Components
             
                var receiveMessageEvent=UnsafeEvtanixDiapatcherMethods.CreateEVTANIXEvent(receiveEventMessage.ToString());
                 // Sending runs off the UI thread so the canvas does not block while Evtanix answers.
-                System.Threading.Thread sendThread = new((System.Threading.ThreadStart)(() =>
+                System.Threading.Thread sendThread = new(() =>
                 {
                 try
                     {
@@ -251,7 +251,7 @@ namespace ZallaLin.Evtanix.Components
                     }
 
 
-                }));
+                });
                 sendThread.Start();
 
             global::Evtanix.MessageEvent messageEvent = new MessageEvent();
